@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Video;
+using Math = Belledex.Internal.Math;
 
 namespace Belledex
 {

@@ -289,7 +289,7 @@ namespace Belledex
 
             // Vertical inversion is applied only to RGBA frames; other color spaces only raise a
             // warning and are still sent.
-            if (_invertFrame == true && cameraFrame.ColorMetadata.ColorSpace != FrameColorSpace.COLOR_SPACE_RGBA)
+            if (_invertFrame == true && cameraFrame.ColorMetadata.ColorSpace != FrameColorSpace.FrameColorSpaceRgba)
             {
                 Debug.LogWarning("InvertFrame option selected on plugin " + _identifier + ", but a non-RGBA frame was sent. This is not supported!");
             }

@@ -106,7 +106,7 @@ namespace Belledex
                 parentScale.z = m * parentScale.z;
 
                 //Must only use ImageTargetHeight when the trackable has a FixedSize scaling mode
-                if (_trackable.ScalingMode == ImageTrackable.Scaling.FIT_TO_KEEP_ASPECT_RATIO
+                if (_trackable.ScalingMode == ScalingMode.FullScale
                     && !(ImageTargetHeight <= 0))
                 {
                     parentScale *= ImageTargetHeight / 1000f; // convert mm to m

@@ -130,7 +130,7 @@ namespace Belledex
                 parentRot *= Quaternion.Euler(0, 180, 0); //to adjust the image to the correct oriantation with the AROrigin
 
                 //Must only use ImageTargetHeight when the trackable has a FixedSize scaling mode
-                if (_trackable.ScalingMode == ImageTrackable.Scaling.FIT_TO_KEEP_ASPECT_RATIO
+                if (_trackable.ScalingMode == ScalingMode.FullScale
                     && !(ImageTargetHeight <= 0))
                 {
                     // ImageTargetHeight is in millimetres; 250 scales the preview by 0.25.

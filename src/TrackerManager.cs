@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 using AOT;
+using Math = Belledex.Internal.Math;
 
 namespace Belledex {
     internal class TrackerManager {
