@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Belledex;
+using BelledexNative;
 using UnityEngine;
 using Xunit;
 
@@ -21,13 +22,17 @@ namespace Belledex.Tests
         protected SceneTest()
         {
             Engine.Restart();
+            NativeBridge.Reset();
             Application.logMessageReceived += OnLog;
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
             Engine.Restart();
+            NativeBridge.Reset();
             Application.logMessageReceived -= OnLog;
+            // A script that threw is a fault, whatever the test checked.
+            Assert.DoesNotContain(Logs, l => l.Type == LogType.Exception);
         }
 
         private void OnLog(string message, string stackTrace, LogType type)
@@ -46,6 +51,24 @@ namespace Belledex.Tests
             sdk.AROrigin = new GameObject("AROrigin").transform;
             setUp?.Invoke(sdk);
             return sdk;
+        }
+
+        protected static Texture2D Picture(int width, int height, byte shade = 128)
+        {
+            var picture = new Texture2D(width, height);
+            picture.SetPixels32(Enumerable.Repeat(new Color32(shade, shade, shade, 255), width * height).ToArray());
+            return picture;
+        }
+
+        /// <summary>
+        /// A Live Preview showing a still picture, so that the editor runs on the native bridges.
+        /// </summary>
+        protected static LivePreview AddLivePreview(Texture2D picture = null)
+        {
+            var livePreview = new GameObject("LivePreview").AddComponent<LivePreview>();
+            livePreview.LivePreviewMode = LivePreviewMode.StaticImage;
+            livePreview.StaticImage = picture ?? Picture(8, 6);
+            return livePreview;
         }
 
         protected static T AddTracker<T>(string name = "Tracker") where T : Tracker
