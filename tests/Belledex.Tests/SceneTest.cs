@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Belledex;
 using BelledexNative;
@@ -19,6 +21,8 @@ namespace Belledex.Tests
     {
         protected readonly List<(string Message, LogType Type)> Logs = new List<(string, LogType)>();
 
+        private readonly string _temporaryDirectory = Path.Combine(Path.GetTempPath(), "belledex-tests-" + Guid.NewGuid());
+
         protected SceneTest()
         {
             Engine.Restart();
@@ -31,6 +35,10 @@ namespace Belledex.Tests
             Engine.Restart();
             NativeBridge.Reset();
             Application.logMessageReceived -= OnLog;
+            if (Directory.Exists(_temporaryDirectory))
+            {
+                Directory.Delete(_temporaryDirectory, true);
+            }
             // A script that threw is a fault, whatever the test checked.
             Assert.DoesNotContain(Logs, l => l.Type == LogType.Exception);
         }
@@ -51,6 +59,53 @@ namespace Belledex.Tests
             sdk.AROrigin = new GameObject("AROrigin").transform;
             setUp?.Invoke(sdk);
             return sdk;
+        }
+
+        /// <summary>
+        /// Puts an (empty) target collection file into the application's StreamingAssets: a
+        /// folder in the editor, an entry of the application's archive on Android.
+        /// </summary>
+        protected void ProvideStreamingAsset(string file)
+        {
+            Directory.CreateDirectory(_temporaryDirectory);
+            Application.dataPath = _temporaryDirectory;
+            if (Application.platform == RuntimePlatform.Android)
+            {
+                Application.dataPath = Path.Combine(_temporaryDirectory, "application.apk");
+                using (var archive = ZipFile.Open(Application.dataPath, ZipArchiveMode.Update))
+                {
+                    archive.CreateEntry("assets/" + file);
+                }
+                return;
+            }
+            Directory.CreateDirectory(Path.Combine(_temporaryDirectory, "StreamingAssets"));
+            File.WriteAllBytes(Path.Combine(_temporaryDirectory, "StreamingAssets", file), new byte[0]);
+        }
+
+        /// <summary>
+        /// The SDK with an image tracker on the target collection "targets.wtc".
+        /// </summary>
+        protected ImageTracker CreateImageTrackingScene(Action<BelledexSDK> setUp = null)
+        {
+            ProvideStreamingAsset("targets.wtc");
+            CreateSdk(sdk =>
+            {
+                if (Application.isEditor)
+                {
+                    AddLivePreview();
+                }
+                setUp?.Invoke(sdk);
+            });
+            var tracker = AddTracker<ImageTracker>();
+            tracker.TargetCollectionResource = new TargetCollectionResource { TargetPath = "targets.wtc" };
+            return tracker;
+        }
+
+        protected static SeenTarget See(string name, Vector3 position, long id = 0)
+        {
+            var target = new SeenTarget { Name = name, Id = id, Pose = Matrix4x4.TRS(position, Quaternion.Euler(0, 30, 0), Vector3.one) };
+            NativeBridge.SeenTargets.Add(target);
+            return target;
         }
 
         protected static Texture2D Picture(int width, int height, byte shade = 128)
