@@ -570,14 +570,21 @@ namespace BelledexNative
             }).ToArray();
         }
 
+        // Calls for a tracker that doesn't exist (yet) are ignored.
         void IBelledexBridge.ChangeRecognitionType(long trackerId, string targetName, ObjectTrackerRecognitionType recognitionType)
         {
-            _trackers[trackerId].RecognitionTypes.Add((targetName, recognitionType));
+            if (_trackers.TryGetValue(trackerId, out var tracker))
+            {
+                tracker.RecognitionTypes.Add((targetName, recognitionType));
+            }
         }
 
         void IBelledexBridge.UpdateAlignmentPose(long trackerId, Matrix pose)
         {
-            _trackers[trackerId].AlignmentPose = pose;
+            if (_trackers.TryGetValue(trackerId, out var tracker))
+            {
+                tracker.AlignmentPose = pose;
+            }
         }
 
         float IBelledexBridge.ComputeDistanceBetweenTargets(string firstImageTargetName, long firstImageTargetId, string secondImageTargetName, long secondImageTargetId)
