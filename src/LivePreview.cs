@@ -462,7 +462,7 @@ namespace Belledex
                     var previousMode = _previousMode;
                     // Switching away from the video clip mode tears down the hidden player object;
                     // it stays alive while the mode remains VideoClip.
-                    if (previousMode != LivePreviewMode.VideoClip)
+                    if (previousMode == LivePreviewMode.VideoClip)
                     {
                         if (_videoPlayer)
                         {
