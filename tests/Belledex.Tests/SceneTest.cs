@@ -108,6 +108,19 @@ namespace Belledex.Tests
             return target;
         }
 
+        /// <summary>
+        /// The red value of a texture's first pixel, read back as a Unity script reads a
+        /// render texture.
+        /// </summary>
+        protected static int Shade(Texture texture)
+        {
+            var copy = new Texture2D(texture.width, texture.height);
+            RenderTexture.active = (RenderTexture)texture;
+            copy.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
+            RenderTexture.active = null;
+            return copy.GetPixels32()[0].r;
+        }
+
         protected static Texture2D Picture(int width, int height, byte shade = 128)
         {
             var picture = new Texture2D(width, height);
