@@ -198,7 +198,6 @@ namespace BelledexNative
         public static uint FrameHeight { get; private set; }
         public static long RenderFrameId { get; private set; }
         public static int InputFrames { get; private set; }
-        public static IntPtr LastInputFrameData { get; private set; }
         public static Texture RenderTexture { get; private set; }
         public static float CameraToSurfaceAngle { get; private set; }
         public static float[] DeviceRotation { get; private set; }
@@ -359,7 +358,6 @@ namespace BelledexNative
             FrameWidth = 0;
             FrameHeight = 0;
             InputFrames = 0;
-            LastInputFrameData = IntPtr.Zero;
             CameraToSurfaceAngle = 0;
             DeviceRotation = null;
         }
@@ -610,7 +608,7 @@ namespace BelledexNative
 
         void IBelledexBridge.InstantiateCloudRecognitionService(string clientToken, string groupId, string targetCollectionId, int region, string customServerURL, long id)
         {
-            var service = new NativeService { ClientToken = clientToken, GroupId = groupId, TargetCollectionId = targetCollectionId, Region = region, CustomServerUrl = customServerURL };
+            var service = new NativeService { TargetCollectionId = targetCollectionId };
             _services[id] = service;
             if (string.IsNullOrEmpty(clientToken))
             {
@@ -777,7 +775,6 @@ namespace BelledexNative
         void IPlatformBridge.NotifyNewInputFrame(ulong frameId, IntPtr frameData)
         {
             InputFrames++;
-            LastInputFrameData = frameData;
             RenderFrameId = (long)frameId;
 
             int size = Marshal.SizeOf<CameraFramePlane>();
@@ -816,7 +813,7 @@ namespace BelledexNative
                 CallWithErrors(nameof(CSharpFunctions.OnErrorRegisteringPlugin), identifier, (4001, "A plugin with the identifier '" + identifier + "' is already registered."));
                 return;
             }
-            _plugins[identifier] = new NativePlugin { Identifier = identifier, HasInputModule = hasInputModule, RequestsCameraFrameRendering = requestsCameraFrameRendering };
+            _plugins[identifier] = new NativePlugin { Identifier = identifier, HasInputModule = hasInputModule };
             // A plug-in with its own input module takes the camera over.
             if (hasInputModule && CameraRunning)
             {
@@ -834,7 +831,6 @@ namespace BelledexNative
                 return;
             }
             plugin.LastFrameId = unityFrame.FrameId;
-            plugin.LastFrameInverted = invertFrame;
             RenderFrameId = unityFrame.FrameId;
             if (unityFrame.HasPose)
             {
@@ -844,9 +840,8 @@ namespace BelledexNative
 
         void IBelledexBridge.SetInputModuleCameraToSurfaceAngle(string identifier, float cameraToSurfaceAngle)
         {
-            if (_plugins.TryGetValue(identifier, out var plugin))
+            if (_plugins.ContainsKey(identifier))
             {
-                plugin.CameraToSurfaceAngle = cameraToSurfaceAngle;
                 CameraToSurfaceAngle = cameraToSurfaceAngle;
             }
         }

@@ -40,11 +40,7 @@ namespace BelledexNative
 
     public class NativeService
     {
-        public string ClientToken;
-        public string GroupId;
         public string TargetCollectionId;
-        public int Region;
-        public string CustomServerUrl;
         public bool Initialized;
         public bool ContinuousRecognition;
         public HashSet<string> Recognized = new HashSet<string>();
@@ -54,9 +50,6 @@ namespace BelledexNative
     {
         public string Identifier;
         public bool HasInputModule;
-        public bool RequestsCameraFrameRendering;
-        public float CameraToSurfaceAngle;
         public long LastFrameId = -1;
-        public bool LastFrameInverted;
     }
 }

@@ -31,7 +31,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -134,7 +133,6 @@ namespace UnityEngine
 
         public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS)
         {
-            this.deviceName = deviceName;
             var device = _devices.First(d => d.Device.name == deviceName);
             _width = device.Picture.width;
             _height = device.Picture.height;
@@ -146,7 +144,6 @@ namespace UnityEngine
         {
         }
 
-        public string deviceName { get; }
         public int videoRotationAngle { get; }
         public bool isPlaying { get; private set; }
         public bool didUpdateThisFrame => isPlaying;
@@ -180,8 +177,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
         public void Invoke()
         {
             foreach (var listener in _listeners.ToArray())
@@ -196,8 +191,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
 
         public void Invoke(T0 arg0)
         {

@@ -117,8 +117,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public GameObject gameObject => this;
-
         public bool activeInHierarchy => !_destroyed;
 
         public T AddComponent<T>() where T : Component

@@ -7,11 +7,6 @@ namespace Belledex.Tests
 {
     public class ImageTrackingTests : SceneTest
     {
-        private static void AssertNear(Vector3 expected, Vector3 actual)
-        {
-            Assert.True(Vector3.Distance(expected, actual) < 1e-4f, "expected " + expected + ", got " + actual);
-        }
-
         [Theory]
         [InlineData(RuntimePlatform.Android)]
         [InlineData(RuntimePlatform.WindowsEditor)]

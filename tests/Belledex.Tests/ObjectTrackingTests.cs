@@ -55,7 +55,7 @@ namespace Belledex.Tests
             var drawable = engine.Drawable;
             Assert.Equal("engine_0", drawable.name);
             Assert.True(drawable.transform.parent == Object.FindObjectOfType<BelledexSDK>().AROrigin);
-            Assert.True(Vector3.Distance(new Vector3(0, 1, 3), drawable.transform.position) < 1e-4f);
+            AssertNear(new Vector3(0, 1, 3), drawable.transform.position);
 
             NativeBridge.SeenTargets.RemoveAt(0);
             Engine.Step();

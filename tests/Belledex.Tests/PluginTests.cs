@@ -66,12 +66,13 @@ namespace Belledex.Tests
             var pixels = Pixels(77);
             input.NotifyNewCameraFrame(Frame(42, FrameColorSpace.FrameColorSpaceRgba, pixels, NativeBridge.ToMatrix(Matrix4x4.TRS(new Vector3(1, 2, 3), Quaternion.identity, Vector3.one))));
             Marshal.FreeHGlobal(pixels);
+            Assert.Equal(42, NativeBridge.Plugins["input"].LastFrameId);
             Assert.Equal(42, input.GetProcessedFrameId());
             input.CameraToSurfaceAngle = 90;
             input.CameraToSurfaceAngle = 90.005f;
             Assert.Equal(90, NativeBridge.CameraToSurfaceAngle);
             Engine.Step();
-            Assert.True(Vector3.Distance(new Vector3(1, 2, 3), sdk.ARCamera.transform.position) < 1e-4f);
+            AssertNear(new Vector3(1, 2, 3), sdk.ARCamera.transform.position);
             Assert.Empty(Graphics.Drawn);
             Assert.Empty(frames);
 

@@ -48,6 +48,11 @@ namespace Belledex.Tests
             Logs.Add((message, type));
         }
 
+        protected static void AssertNear(Vector3 expected, Vector3 actual)
+        {
+            Assert.True(Vector3.Distance(expected, actual) < 1e-4f, "expected " + expected + ", got " + actual);
+        }
+
         protected IEnumerable<string> Errors => Logs.Where(l => l.Type == LogType.Error || l.Type == LogType.Exception).Select(l => l.Message);
 
         protected static BelledexSDK CreateSdk(Action<BelledexSDK> setUp = null)
@@ -90,10 +95,7 @@ namespace Belledex.Tests
             ProvideStreamingAsset("targets.wtc");
             CreateSdk(sdk =>
             {
-                if (Application.isEditor)
-                {
-                    AddLivePreview();
-                }
+                AddLivePreviewInTheEditor(sdk);
                 setUp?.Invoke(sdk);
             });
             var tracker = AddTracker<ImageTracker>();
@@ -137,6 +139,17 @@ namespace Belledex.Tests
             livePreview.LivePreviewMode = LivePreviewMode.StaticImage;
             livePreview.StaticImage = picture ?? Picture(8, 6);
             return livePreview;
+        }
+
+        /// <summary>
+        /// In the editor the native bridges serve only a scene with a Live Preview.
+        /// </summary>
+        protected static void AddLivePreviewInTheEditor(BelledexSDK sdk)
+        {
+            if (Application.isEditor)
+            {
+                AddLivePreview();
+            }
         }
 
         protected static T AddTracker<T>(string name = "Tracker") where T : Tracker

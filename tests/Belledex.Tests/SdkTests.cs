@@ -38,17 +38,13 @@ namespace Belledex.Tests
         public void TheSdkStartsOnTheNativeLibraryAndFollowsTheApplication(RuntimePlatform platform)
         {
             Engine.SetPlatform(platform);
-            // In the editor the native bridges serve only a scene with a Live Preview.
             var sdk = CreateSdk(s =>
             {
                 s.BelledexLicenseKey = "key-1";
                 s.CustomTrackerConfiguration = "configuration-1";
                 s.ArBridge = ArBridgeProvider.Internal;
                 s.UpdateMode = UpdateMode.Explicit;
-                if (Application.isEditor)
-                {
-                    AddLivePreview();
-                }
+                AddLivePreviewInTheEditor(s);
             });
             int initialized = 0;
             sdk.OnSDKInitialized.AddListener(() => initialized++);
@@ -91,13 +87,7 @@ namespace Belledex.Tests
             Assert.NotSame(bridge, BelledexSDK.BelledexBridge);
 
             Engine.UnloadScene();
-            CreateSdk(s =>
-            {
-                if (Application.isEditor)
-                {
-                    AddLivePreview();
-                }
-            });
+            CreateSdk(AddLivePreviewInTheEditor);
             Engine.Step();
             Assert.True(NativeBridge.SdkRunning);
         }

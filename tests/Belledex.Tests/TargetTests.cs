@@ -6,11 +6,6 @@ namespace Belledex.Tests
 {
     public class TargetTests : SceneTest
     {
-        private static void AssertNear(Vector3 expected, Vector3 actual)
-        {
-            Assert.True(Vector3.Distance(expected, actual) < 1e-4f, "expected " + expected + ", got " + actual);
-        }
-
         [Fact]
         public void DistancesComeFromThePositionsOfTheRecognisedTargets()
         {
