@@ -55,9 +55,9 @@ namespace Belledex.Internal
         /// </summary>
         internal static Quaternion ExtractRotationFromMatrix(ref Matrix4x4 matrix)
         {
-            var x = Normalize(new Vector3(matrix.m00, matrix.m10, matrix.m20));
-            var y = Normalize(new Vector3(matrix.m01, matrix.m11, matrix.m21));
-            var z = Normalize(new Vector3(matrix.m02, matrix.m12, matrix.m22));
+            var x = new Vector3(matrix.m00, matrix.m10, matrix.m20).normalized;
+            var y = new Vector3(matrix.m01, matrix.m11, matrix.m21).normalized;
+            var z = new Vector3(matrix.m02, matrix.m12, matrix.m22).normalized;
 
             float trace = x.x + y.y + z.z;
             Quaternion q;
@@ -100,12 +100,6 @@ namespace Belledex.Internal
         internal static Matrix4x4 MakeRotation(Quaternion rotation)
         {
             return Matrix4x4.Rotate(rotation);
-        }
-
-        private static Vector3 Normalize(Vector3 axis)
-        {
-            float length = axis.magnitude;
-            return length > 0 ? axis / length : axis;
         }
     }
 }
