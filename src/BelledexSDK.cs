@@ -471,6 +471,7 @@ namespace Belledex {
                 case ArBridgeAvailability.ARCore:
                 case ArBridgeAvailability.ARKitWithARCoreNotInstalled:
                 case ArBridgeAvailability.Disabled:
+                case ArBridgeAvailability.Available:
                     FinishInitialization();
                     break;
                 // An Unknown result leaves initialization pending. Initialized stays false, so

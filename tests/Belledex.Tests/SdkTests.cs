@@ -8,10 +8,12 @@ namespace Belledex.Tests
 {
     public class SdkTests : SceneTest
     {
-        [Fact]
-        public void OnAnUnsupportedPlatformTheFallbackBridgeReportsItsTestTarget()
+        [Theory]
+        [InlineData(ArBridgeProvider.Disabled)]
+        [InlineData(ArBridgeProvider.Internal)]
+        public void OnAnUnsupportedPlatformTheFallbackBridgeReportsItsTestTarget(ArBridgeProvider arBridge)
         {
-            var sdk = CreateSdk();
+            var sdk = CreateSdk(s => s.ArBridge = arBridge);
             bool initialized = false;
             sdk.OnSDKInitialized.AddListener(() => initialized = true);
             var tracker = AddTracker<ImageTracker>();
