@@ -320,6 +320,7 @@ namespace Belledex {
                 if (Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.OSXEditor)
                 {
                     ForceUnityBridge();
+                    PlatformBridge.Init(this);
                 }
             }
 

@@ -9,10 +9,12 @@ namespace Belledex.Tests
     public class SdkTests : SceneTest
     {
         [Theory]
-        [InlineData(ArBridgeProvider.Disabled)]
-        [InlineData(ArBridgeProvider.Internal)]
-        public void OnAnUnsupportedPlatformTheFallbackBridgeReportsItsTestTarget(ArBridgeProvider arBridge)
+        [InlineData(RuntimePlatform.LinuxEditor, ArBridgeProvider.Disabled)]
+        [InlineData(RuntimePlatform.LinuxEditor, ArBridgeProvider.Internal)]
+        [InlineData(RuntimePlatform.WindowsEditor, ArBridgeProvider.Internal)]
+        public void OnAnUnsupportedPlatformOrInAnEditorWithoutLivePreviewTheFallbackBridgeReportsItsTestTarget(RuntimePlatform platform, ArBridgeProvider arBridge)
         {
+            Engine.SetPlatform(platform);
             var sdk = CreateSdk(s => s.ArBridge = arBridge);
             bool initialized = false;
             sdk.OnSDKInitialized.AddListener(() => initialized = true);
@@ -27,7 +29,7 @@ namespace Belledex.Tests
             Engine.Step(3);
 
             Assert.True(initialized);
-            Assert.Contains(Logs, l => l.Message == "The current platform (LinuxEditor) is not supported by the Belledex Unity Plugin");
+            Assert.Equal(platform == RuntimePlatform.LinuxEditor, Logs.Any(l => l.Message == "The current platform (LinuxEditor) is not supported by the Belledex Unity Plugin"));
             var target = Assert.Single(recognized);
             Assert.Equal("TestImageTarget", target.Name);
             Assert.Equal("TestImageTarget_0", target.Drawable.name);
