@@ -66,9 +66,10 @@ namespace Belledex
             else
             {
                 Debug.LogError("No ARCamera assigned to the BelledexSDK script, but CameraFrameRenderer is present!");
-                // Disabling stops Update-style callbacks, but _currentCamera stays null, and the
-                // pipeline hooks registered below would throw when they compare against it.
+                // Disabling stops Update-style callbacks. _currentCamera stays null, so the
+                // pipeline hooks below, which compare against it, are not registered.
                 enabled = false;
+                return;
             }
 
             // Scriptable pipelines do not call OnPreRender or OnPostRender on their own, so the

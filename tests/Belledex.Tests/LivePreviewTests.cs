@@ -126,6 +126,22 @@ namespace Belledex.Tests
         }
 
         [Fact]
+        public void WithoutAnArCameraTheCameraImageIsNotDrawnAndNoCameraIsHandled()
+        {
+            Engine.SetPlatform(RuntimePlatform.Android);
+            GraphicsSettings.renderPipelineAsset = ScriptableObject.CreateInstance<RenderPipelineAsset>();
+            CreateSdk(s => s.ARCamera = null);
+            var background = new GameObject("Background Camera").AddComponent<CameraFrameRenderer>();
+            new GameObject("Device Camera").AddComponent<DeviceCamera>();
+
+            Engine.Step(2);
+
+            Assert.Contains("No ARCamera assigned to the BelledexSDK script, but CameraFrameRenderer is present!", Errors);
+            Assert.False(background.enabled);
+            Assert.Empty(Graphics.Drawn);
+        }
+
+        [Fact]
         public void TheRingBufferKeepsTheLastFiveFramesByIdAndNoEmptySlotMatches()
         {
             var buffer = new RingBuffer();
