@@ -39,7 +39,7 @@ namespace Belledex
             _plugins.Remove(plugin);
             // Once no plugin supplies camera frames, the device camera is offered the chance to
             // take over again.
-            if (HasPluginsWithInputModule() == false && _sdk.DeviceCamera != null)
+            if (HasPluginsWithInputModule() == false && _sdk != null && _sdk.DeviceCamera != null)
             {
                 _sdk.DeviceCamera.InitializePlatformCameraIfNeeded();
             }

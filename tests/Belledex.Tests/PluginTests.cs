@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using BelledexNative;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace Belledex.Tests
@@ -91,6 +92,23 @@ namespace Belledex.Tests
             var drawn = Assert.Single(Graphics.Drawn);
             Assert.Equal(77, Shade(drawn.Texture));
             Assert.Empty(_pluginErrors);
+        }
+
+        [Fact]
+        public void APluginDestroyedWhileTheSdkWaitsForItsRenderingIsForgotten()
+        {
+            Engine.SetPlatform(RuntimePlatform.IPhonePlayer);
+            SystemInfo.graphicsDeviceType = GraphicsDeviceType.OpenGLES3;
+            var sdk = CreateSdk();
+            new GameObject("Device Camera").AddComponent<DeviceCamera>();
+            var plugin = AddPlugin("input", true);
+            Engine.Step();
+
+            UnityEngine.Object.DestroyImmediate(plugin.gameObject);
+            Engine.Step();
+
+            Assert.False(sdk.PluginManager.HasPluginsWithInputModule());
+            Assert.True(NativeBridge.CameraRunning);
         }
 
         [Fact]
