@@ -116,6 +116,10 @@ namespace UnityEngine
     {
         private static readonly List<(WebCamDevice Device, Texture2D Picture, int Angle)> _devices = new List<(WebCamDevice, Texture2D, int)>();
 
+        private static readonly HashSet<string> _devicesInUse = new HashSet<string>();
+
+        private readonly string _deviceName;
+
         public static WebCamDevice[] devices => _devices.Select(d => d.Device).ToArray();
 
         /// <summary>
@@ -129,11 +133,13 @@ namespace UnityEngine
         internal static void RemoveDevices()
         {
             _devices.Clear();
+            _devicesInUse.Clear();
         }
 
         public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS)
         {
             var device = _devices.First(d => d.Device.name == deviceName);
+            _deviceName = deviceName;
             _width = device.Picture.width;
             _height = device.Picture.height;
             _pixels = device.Picture._pixels;
@@ -148,13 +154,18 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public bool didUpdateThisFrame => isPlaying;
 
+        // A camera device serves one playing texture at a time; another texture can't start it.
         public void Play()
         {
-            isPlaying = true;
+            isPlaying = isPlaying || _devicesInUse.Add(_deviceName);
         }
 
         public void Stop()
         {
+            if (isPlaying)
+            {
+                _devicesInUse.Remove(_deviceName);
+            }
             isPlaying = false;
         }
 

@@ -45,6 +45,10 @@ namespace Belledex.Tests
             livePreview.WebCamName = "Desk webcam";
             Engine.Step();
             Assert.Equal((4, 30), (NativeBridge.InputFrames, Shade(NativeBridge.RenderTexture)));
+            // Choosing the webcam again closes it first, so that it can open again.
+            livePreview.WebCamName = "Desk webcam";
+            Engine.Step();
+            Assert.Equal(5, NativeBridge.InputFrames);
             livePreview.WebCamName = "Phone";
             Engine.Step();
             Assert.Contains("Cannot find any webcams named 'Phone'!", Errors);
