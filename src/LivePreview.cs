@@ -743,8 +743,8 @@ namespace Belledex
                 var go = new GameObject("WKTD_VideoPlayer");
                 go.hideFlags = HideFlags.HideAndDontSave;
                 // Placeholder texture until the first decoded frame arrives; UpdateVideoTexture
-                // resizes it to the video size.
-                _staticImage = Texture2D.blackTexture;
+                // resizes it to the video size, so it is a copy of the shared black texture.
+                _staticImage = Instantiate(Texture2D.blackTexture);
                 _videoPlayer = go.AddComponent<VideoPlayer>();
                 _videoPlayer.renderMode = VideoRenderMode.RenderTexture;
                 _videoPlayer.aspectRatio = VideoAspectRatio.FitOutside;

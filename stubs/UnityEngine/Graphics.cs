@@ -92,8 +92,8 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        // A new texture each time, so that a script resizing it changes no other script's.
-        public static Texture2D blackTexture => new Texture2D(4, 4);
+        // One texture shared by every script, as in Unity.
+        public static Texture2D blackTexture { get; } = new Texture2D(4, 4);
 
         public Color32[] GetPixels32()
         {

@@ -78,6 +78,18 @@ namespace UnityEngine
             return Engine.Find<T>();
         }
 
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            var texture = original as Texture;
+            if (texture == null)
+            {
+                throw new NotSupportedException("The stand-in instantiates textures this way only.");
+            }
+            var copy = (Texture)texture.CloneObject();
+            copy._pixels = (Color32[])texture._pixels.Clone();
+            return copy as T;
+        }
+
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
             var gameObject = original as GameObject;

@@ -223,6 +223,7 @@ namespace Belledex.Tests
             StepAndRead(4);
             Assert.Equal(new[] { 50, 60, 70, 70 }, shades);
             Assert.False(livePreview.VideoIsPlaying());
+            Assert.Equal((4, 4, 0), (Texture2D.blackTexture.width, Texture2D.blackTexture.height, (int)Texture2D.blackTexture.GetPixels32()[0].r));
 
             livePreview.VideoLoop = true;
             livePreview.VideoSpeed = 2;
