@@ -762,9 +762,9 @@ namespace Belledex
             {
                 if (_videoPlayer.clip != _videoClip)
                 {
-                    // Only the component is destroyed, not its hidden GameObject. The recursive
-                    // call then builds a new player on a new object.
-                    DestroyImmediate(_videoPlayer);
+                    // The hidden GameObject goes with the player. The recursive call then builds
+                    // a new player on a new object.
+                    DestroyImmediate(_videoPlayer.gameObject);
                     UpdateVideoPlayer();
                 }
                 else
