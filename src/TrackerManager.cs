@@ -136,11 +136,11 @@ namespace Belledex {
         [MonoPInvokeCallback(typeof(NativeToManagedCallback_CloudRecognitionServiceResponseInterruption))]
         private static void CloudRecognitionServiceResponseInterruption (long identifier_, double suggestedInterval_)
         {
-            // This callback is not queued. OnInterruption runs immediately on whichever thread
-            // native code calls it from.
-            if (Instance._registeredCloudRecognitionServices.TryGetValue (identifier_, out CloudRecognitionService cloudRecognitionService)) {
-                cloudRecognitionService.OnInterruption.Invoke (suggestedInterval_);
-            }
+            Instance.AddToQueue(() => {
+                if (Instance._registeredCloudRecognitionServices.TryGetValue (identifier_, out CloudRecognitionService cloudRecognitionService)) {
+                    cloudRecognitionService.OnInterruption.Invoke (suggestedInterval_);
+                }
+            });
         }
 
         [MonoPInvokeCallback(typeof(NativeToManagedCallback_TrackerInitializationError))]

@@ -92,6 +92,8 @@ namespace Belledex.Tests
             unanswerable.StopContinuousRecognition();
             tracker.enabled = false;
             unanswerable.Recognize();
+            // The native recognition thread's interruption reaches the listeners in the frame loop.
+            Assert.Empty(interruptions);
             Engine.Step();
 
             Assert.Equal((3001, 3002), (initializationError.Code, initializationError.UnderlyingError.Code));
