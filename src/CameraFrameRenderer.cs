@@ -82,6 +82,13 @@ namespace Belledex
         }
 
 
+        private void OnDestroy()
+        {
+            RenderPipelineManager.beginCameraRendering -= BeginCameraRendering;
+            RenderPipelineManager.endCameraRendering -= EndCameraRendering;
+        }
+
+
         private void BeginCameraRendering(ScriptableRenderContext context, Camera camera)
         {
             // The events fire for every camera, so only this component's own camera is handled.

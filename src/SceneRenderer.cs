@@ -38,6 +38,12 @@ namespace Belledex
             }
         }
 
+        private void OnDestroy()
+        {
+            RenderPipelineManager.beginCameraRendering -= BeginCameraRendering;
+            RenderPipelineManager.endCameraRendering -= EndCameraRendering;
+        }
+
         private void BeginCameraRendering(ScriptableRenderContext context, Camera camera)
         {
             // Only callbacks for this renderer's own enabled camera switch the culling state.

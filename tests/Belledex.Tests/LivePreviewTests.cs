@@ -127,6 +127,12 @@ namespace Belledex.Tests
             Screen.width = 1000;
             Engine.Step();
             Assert.Equal((1000u, 720u), (NativeBridge.SurfaceWidth, NativeBridge.SurfaceHeight));
+
+            Object.Destroy(Object.FindObjectOfType<SceneRenderer>());
+            Object.Destroy(background);
+            Engine.Step(2);
+            Assert.False(probe.InvertedDuringRender);
+            Assert.Empty(Graphics.Drawn);
         }
 
         [Fact]
