@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using UnityEngine;
 
@@ -119,8 +120,8 @@ namespace Belledex
                 
                 // Null is sent when no heights are given. Pairs are flattened with "||" as the
                 // separator, so {a:0.1, b:0.2} becomes "a||0.1||b||0.2". A target name that
-                // contains "||" would break the pairing. Values are formatted with the current
-                // culture, so 0.1 may appear as "0,1".
+                // contains "||" would break the pairing. Values are formatted with the invariant
+                // culture, so 0.1 is "0.1" whatever the device's locale.
                 string physicalTargetImageHeightsEncoded = null;
                 if (PhysicalTargetImageHeights != null)
                 {
@@ -136,7 +137,7 @@ namespace Belledex
                         
                         builder.Append(entry.Key);
                         builder.Append("||");
-                        builder.Append(entry.Value);
+                        builder.Append(entry.Value.ToString(CultureInfo.InvariantCulture));
                     }
 
                     physicalTargetImageHeightsEncoded = builder.ToString();

@@ -489,7 +489,7 @@ namespace BelledexNative
 
         /// <summary>
         /// Reads the plug-in's encoding of physical heights, "name||height||name||height", with
-        /// the numbers in the current culture as the plug-in writes them.
+        /// a point before the decimals, as native code reads numbers.
         /// </summary>
         private static Dictionary<string, float> DecodeHeights(string encoded)
         {
@@ -497,7 +497,7 @@ namespace BelledexNative
             var parts = encoded == null ? new string[0] : encoded.Split("||");
             for (int i = 0; i + 1 < parts.Length; i += 2)
             {
-                heights[parts[i]] = float.Parse(parts[i + 1], CultureInfo.CurrentCulture);
+                heights[parts[i]] = float.Parse(parts[i + 1], CultureInfo.InvariantCulture);
             }
             return heights;
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using BelledexNative;
 using UnityEngine;
 using Xunit;
@@ -126,8 +127,19 @@ namespace Belledex.Tests
             ImageTarget target = null;
             trackable.OnImageRecognized.AddListener(t => target = t);
             See("wide", new Vector3(0, 0, 5)).Scale = new Vector3(2, 1, 1);
+            // The device's locale writes a comma before the decimals.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
 
-            Engine.Step(2);
+            try
+            {
+                Engine.Step(2);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(tracker.PhysicalTargetImageHeights, NativeBridge.Trackers[tracker.TrackerId].PhysicalHeights);
             Assert.Equal(200, target.PhysicalTargetHeight);
