@@ -131,7 +131,7 @@ namespace Belledex
         private Mesh CreateNewMesh()
         {
             var mesh = new Mesh();
-            var radiusTop = CYLINDER_RADIUS * CircumferenceBase;
+            var radiusTop = CYLINDER_RADIUS * CircumferenceTop;
             var radiusBase = CYLINDER_RADIUS * CircumferenceBase;
             // Centres the open arc: a circumference value of 1 gives alpha 0 and a full circle, 2
             // gives an arc of pi starting at pi/2.
@@ -203,7 +203,7 @@ namespace Belledex
         /// </summary>
         private Mesh UpdateMesh()
         {
-            var radiusTop = CYLINDER_RADIUS * CircumferenceBase;
+            var radiusTop = CYLINDER_RADIUS * CircumferenceTop;
             var radiusBase = CYLINDER_RADIUS * CircumferenceBase;
             var alpha = (TWO_TIMES_PI - TWO_TIMES_PI / CircumferenceBase) / 2;
             var vertices = _previewMesh.vertices;
@@ -215,10 +215,10 @@ namespace Belledex
                 var temp = TWO_TIMES_PI / CircumferenceBase;
                 var angle = percent * temp;
 
-                vertices[j] = new Vector3(Mathf.Sin(angle + alpha) * radiusBase, CYLINDER_HEIGHT,
-                    -Mathf.Cos(angle + alpha) * radiusBase);
-                vertices[j + 1] = new Vector3(Mathf.Sin(angle + alpha) * radiusTop, 0,
+                vertices[j] = new Vector3(Mathf.Sin(angle + alpha) * radiusTop, CYLINDER_HEIGHT,
                     -Mathf.Cos(angle + alpha) * radiusTop);
+                vertices[j + 1] = new Vector3(Mathf.Sin(angle + alpha) * radiusBase, 0,
+                    -Mathf.Cos(angle + alpha) * radiusBase);
             }
 
             _previewMesh.vertices = vertices;

@@ -95,6 +95,17 @@ namespace Belledex.Tests
             AssertNear(new Vector3(1, 1, 0), vertices[0]);
             AssertNear(new Vector3(0, 1, 1), vertices[64]);
             AssertNear(new Vector3(-1, 0, 0), vertices[129]);
+
+            // A cone's top rim follows the top circumference, when the mesh is updated or built.
+            trackable.ShowCylinderPreview(texture, 100, 2, 1);
+            vertices = Vertices();
+            AssertNear(new Vector3(0.5f, 1, 0), vertices[0]);
+            AssertNear(new Vector3(1, 0, 0), vertices[1]);
+            trackable.HidePreview();
+            trackable.ShowCylinderPreview(texture, 100, 1, 2);
+            vertices = Vertices();
+            AssertNear(new Vector3(0, 1, -1), vertices[0]);
+            AssertNear(new Vector3(0, 0, -0.5f), vertices[1]);
         }
     }
 }
