@@ -110,11 +110,14 @@ namespace Belledex
             {
                 TargetSource.OnEnable();
 
-                // When the tracker is registered and still enabled, the code falls through and
-                // instantiates it again.
                 if (IsRegistered && !BelledexSDK.BelledexBridge.IsImageTrackerEnabled(TrackerId))
                 {
                     BelledexSDK.BelledexBridge.SetImageTrackerEnable(TrackerId, true);
+                    return;
+                }
+                // A registered tracker that is still enabled is left as it is.
+                if (IsRegistered)
+                {
                     return;
                 }
                 

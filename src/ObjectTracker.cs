@@ -129,11 +129,11 @@ namespace Belledex
                 {
                     BelledexSDK.BelledexBridge.SetObjectTrackerEnable(TrackerId, true);
                 }
-                else
+                else if (!IsRegistered)
                 {
-                    // First activation, or a registered tracker that is already enabled, creates
-                    // the native tracker with the current limits and efficiency mode; IsRegistered
-                    // then records that a native instance exists.
+                    // Only the first activation creates the native tracker with the current
+                    // limits and efficiency mode; IsRegistered then records that a native
+                    // instance exists.
                     BelledexSDK.BelledexBridge.InstantiateObjectTrackerWithTargetCollectionResource(TrackerId, _maximumNumberOfConcurrentTrackableTargets,
                         (int)_trackerEfficiencyMode, TargetCollectionResource.Identifier);
                     IsRegistered = true;
