@@ -161,6 +161,11 @@ namespace Belledex
 
         internal void UpdateRenderTexture()
         {
+            // The device camera is optional; without one no capture settings are sent.
+            if (_deviceCamera == null)
+            {
+                return;
+            }
             BelledexSDK.PlatformBridge.SetCaptureDeviceResolution((int)_deviceCamera.DesiredCameraResolution);
             BelledexSDK.PlatformBridge.SetCaptureDeviceFramerate((int)_deviceCamera.DesiredCameraFramerate);
         }
@@ -168,7 +173,7 @@ namespace Belledex
 
         internal void UpdateCulling()
         {
-            if (_sceneRenderer != null)
+            if (_sceneRenderer != null && _deviceCamera != null)
             {
                 // Front cameras give a mirrored image, so the scene is flipped horizontally and
                 // its culling inverted to keep the winding order correct.

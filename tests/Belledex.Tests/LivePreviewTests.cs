@@ -152,6 +152,19 @@ namespace Belledex.Tests
         }
 
         [Fact]
+        public void WithoutADeviceCameraTheSdkStartsAndTheLivePreviewIsDrawn()
+        {
+            Engine.SetPlatform(RuntimePlatform.WindowsEditor);
+            var sdk = CreateSdk(s => AddLivePreview(Picture(8, 6, 90)));
+            new GameObject("Background Camera").AddComponent<CameraFrameRenderer>();
+
+            Engine.Step(2);
+
+            Assert.True(sdk.Initialized);
+            Assert.Equal(90, Shade(Assert.Single(Graphics.Drawn).Texture));
+        }
+
+        [Fact]
         public void TheRingBufferKeepsTheLastFiveFramesByIdAndNoEmptySlotMatches()
         {
             var buffer = new RingBuffer();
