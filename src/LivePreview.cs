@@ -461,10 +461,7 @@ namespace Belledex
                 {
                     var previousMode = _previousMode;
                     // The previous camera feed is stopped before a new one opens the device.
-                    if (_feed != null)
-                    {
-                        _feed.Stop();
-                    }
+                    DestroyLivePreview();
                     // Switching away from the video clip mode tears down the hidden player object;
                     // it stays alive while the mode remains VideoClip.
                     if (previousMode == LivePreviewMode.VideoClip)
