@@ -110,14 +110,13 @@ namespace Belledex
             {
                 TargetSource.OnEnable();
 
-                if (IsRegistered && !BelledexSDK.BelledexBridge.IsImageTrackerEnabled(TrackerId))
-                {
-                    BelledexSDK.BelledexBridge.SetImageTrackerEnable(TrackerId, true);
-                    return;
-                }
-                // A registered tracker that is still enabled is left as it is.
+                // A registered tracker is only re-enabled if needed, never instantiated again.
                 if (IsRegistered)
                 {
+                    if (!BelledexSDK.BelledexBridge.IsImageTrackerEnabled(TrackerId))
+                    {
+                        BelledexSDK.BelledexBridge.SetImageTrackerEnable(TrackerId, true);
+                    }
                     return;
                 }
                 
