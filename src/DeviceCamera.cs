@@ -123,7 +123,7 @@ namespace Belledex
             {
                 if (_cachedFocusMode != CaptureFocusMode.Locked)
                 {
-                    OnCameraError.Invoke(new Error(11001, "com.belledex.unity.camera", "Cannot set Manual Focus Distance when Focus Mode is not set to Locked!"));
+                    OnCameraError.Invoke(new Error(11001, Error.CameraErrorDomain, "Cannot set Manual Focus Distance when Focus Mode is not set to Locked!"));
                     return;
                 }
 
@@ -131,13 +131,13 @@ namespace Belledex
                 // returned by IsManualFocusAvailable.
                 if (Application.platform == RuntimePlatform.Android && !_enableCamera2)
                 {
-                    OnCameraError.Invoke(new Error(11001, "com.belledex.unity.camera", "Cannot set Manual Focus Distance on Android if Camera2 is not enabled!"));
+                    OnCameraError.Invoke(new Error(11001, Error.CameraErrorDomain, "Cannot set Manual Focus Distance on Android if Camera2 is not enabled!"));
                     return;
                 }
 
                 if (value < 0 || value > 1)
                 {
-                    OnCameraError.Invoke(new Error(11003, "com.belledex.unity.camera", "Manual Focus should have a value between 0 and 1!"));
+                    OnCameraError.Invoke(new Error(11003, Error.CameraErrorDomain, "Manual Focus should have a value between 0 and 1!"));
                     return;
                 }
                 BelledexSDK.PlatformBridge.SetManualFocusDistance(value);
@@ -167,7 +167,7 @@ namespace Belledex
             {
                 if (Application.platform != RuntimePlatform.IPhonePlayer)
                 {
-                    OnCameraError.Invoke(new Error(11004, "com.belledex.unity.camera", "AutoFocusRestriction is only available on iOS!"));
+                    OnCameraError.Invoke(new Error(11004, Error.CameraErrorDomain, "AutoFocusRestriction is only available on iOS!"));
                 }
                 
                 CheckSDKInitialized("AutoFocusRestriction", CallType.Getter);
@@ -178,7 +178,7 @@ namespace Belledex
             {
                 if (Application.platform != RuntimePlatform.IPhonePlayer)
                 {
-                    OnCameraError.Invoke(new Error(11004, "com.belledex.unity.camera", "AutoFocusRestriction is only available on iOS!"));
+                    OnCameraError.Invoke(new Error(11004, Error.CameraErrorDomain, "AutoFocusRestriction is only available on iOS!"));
                 }
                 
                 CheckSDKInitialized("AutoFocusRestriction", CallType.Setter);
@@ -447,7 +447,7 @@ namespace Belledex
                 // Error 11005 means access before initialization. Error 11006 means a change after
                 // initialization.
                 string message = prefix + callName + " because the SDK was not initialized yet. Please use the OnSDKInitialized callback to know when it's safe to access these properties.";
-                OnCameraError.Invoke(new Error(11005, "com.belledex.unity.camera", message));
+                OnCameraError.Invoke(new Error(11005, Error.CameraErrorDomain, message));
             }
         }
 
@@ -456,7 +456,7 @@ namespace Belledex
             string message =
                 "Cannot change the value of the " + propertyName +
                 " because the DeviceCamera was already initialized. This property can only be changed before Start is called.";
-            OnCameraError.Invoke(new Error(11006, "com.belledex.unity.camera", message));
+            OnCameraError.Invoke(new Error(11006, Error.CameraErrorDomain, message));
         }
         
         private enum CallType

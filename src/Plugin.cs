@@ -205,7 +205,7 @@ namespace Belledex
 			// so every later call that checks _initialized stays inert.
 			if (string.IsNullOrEmpty(_identifier) == true)
 			{
-                var error = new Error(10001, "com.belledex.unity.plugin", "Cannot initialize plugin with null or empty identifier!");
+                var error = new Error(10001, Error.PluginErrorDomain, "Cannot initialize plugin with null or empty identifier!");
 				OnPluginError.Invoke(error);
 				return;
             }
@@ -242,14 +242,14 @@ namespace Belledex
         {
             if (_initialized == false)
             {
-                var error = new Error(10002, "com.belledex.unity.plugin", "Cannot notify new camera frame when the plugin isn't initialized yet!");
+                var error = new Error(10002, Error.PluginErrorDomain, "Cannot notify new camera frame when the plugin isn't initialized yet!");
                 OnPluginError.Invoke(error);
                 return;
             }
 
             if (_hasInputModule == false)
             {
-                var error = new Error(10003, "com.belledex.unity.plugin", "Cannot notify new camera frame when the plugin doesn't have an input module!");
+                var error = new Error(10003, Error.PluginErrorDomain, "Cannot notify new camera frame when the plugin doesn't have an input module!");
                 OnPluginError.Invoke(error);
                 Debug.LogError("Cannot notify new camera frame when the plugin is not yet initialized or it doesn't have an input module!");
                 return;
