@@ -12,7 +12,7 @@ namespace Belledex
         bool SetCustomTrackerConfiguration(string customTrackerConfiguration);
         void InstantiateBelledexNativeSDK(string licenseKey, IntPtr platformComponent, IntPtr sdkMutex);
         void DestroyBelledexNativeSDK();
-        void StartBelledexNativeSDK(ArBridge arBridge, bool loggingEnabled_, int loggingLevel_);
+        void StartBelledexNativeSDK(ArBridge arBridge, bool loggingEnabled, int loggingLevel);
         void StopBelledexNativeSDK();
 
         void InstantiateTargetCollectionResource(string path, long id);

@@ -42,7 +42,7 @@ namespace Belledex
         bool IsCaptureFocusModeSupported(int focusMode);
         int GetCaptureFocusMode();
         void SetCaptureFocusMode(int focusMode);
-        bool IsCaptureExposureModeSupported(int focusMode);
+        bool IsCaptureExposureModeSupported(int exposureMode);
         int GetCaptureExposureMode();
         void SetCaptureExposureMode(int exposureMode);
         bool IsManualFocusAvailable();

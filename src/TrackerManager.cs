@@ -29,7 +29,7 @@ namespace Belledex {
         private delegate void NativeToManagedCallback_CloudRecognitionServiceInitialized(long identifier);
         private delegate void NativeToManagedCallback_CloudRecognitionServiceResponseSuccessful(long identifier, int recognized, String name, int rating, String metadata);
         private delegate void NativeToManagedCallback_CloudRecognitionServiceResponseFailed(long identifier, int errorCount, IntPtr errorData);
-        private delegate void NativeToManagedCallback_CloudRecognitionServiceResponseInterruption(long identifier_, double suggestedInterval_);
+        private delegate void NativeToManagedCallback_CloudRecognitionServiceResponseInterruption(long identifier, double suggestedInterval);
 
         private delegate void NativeToManagedCallback_TrackerInitializationError(long id, int errorCount, IntPtr errorData);
         private delegate void NativeToManagedCallback_ImageTrackerFinishedLoading(long id);
@@ -134,11 +134,11 @@ namespace Belledex {
         }
 
         [MonoPInvokeCallback(typeof(NativeToManagedCallback_CloudRecognitionServiceResponseInterruption))]
-        private static void CloudRecognitionServiceResponseInterruption (long identifier_, double suggestedInterval_)
+        private static void CloudRecognitionServiceResponseInterruption (long identifier, double suggestedInterval)
         {
             Instance.AddToQueue(() => {
-                if (Instance._registeredCloudRecognitionServices.TryGetValue (identifier_, out CloudRecognitionService cloudRecognitionService)) {
-                    cloudRecognitionService.OnInterruption.Invoke (suggestedInterval_);
+                if (Instance._registeredCloudRecognitionServices.TryGetValue (identifier, out CloudRecognitionService cloudRecognitionService)) {
+                    cloudRecognitionService.OnInterruption.Invoke (suggestedInterval);
                 }
             });
         }

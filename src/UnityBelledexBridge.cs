@@ -53,7 +53,7 @@ namespace Belledex
         }
 
 
-        void IBelledexBridge.StartBelledexNativeSDK(ArBridge arBridge, bool loggingEnabled_, int loggingLevel_)
+        void IBelledexBridge.StartBelledexNativeSDK(ArBridge arBridge, bool loggingEnabled, int loggingLevel)
         {
         }
 
@@ -524,7 +524,7 @@ namespace Belledex
         }
 
 
-        bool IPlatformBridge.IsCaptureExposureModeSupported(int focusMode)
+        bool IPlatformBridge.IsCaptureExposureModeSupported(int exposureMode)
         {
             return false;
         }

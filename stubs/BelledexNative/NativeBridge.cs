@@ -269,7 +269,7 @@ namespace BelledexNative
             return true;
         }
 
-        void IBelledexBridge.StartBelledexNativeSDK(ArBridge arBridge, bool loggingEnabled_, int loggingLevel_)
+        void IBelledexBridge.StartBelledexNativeSDK(ArBridge arBridge, bool loggingEnabled, int loggingLevel)
         {
             ArBridge = arBridge;
             SdkRunning = true;
@@ -697,7 +697,7 @@ namespace BelledexNative
 
         void IPlatformBridge.SetCaptureFocusMode(int focusMode) => FocusMode = (CaptureFocusMode)focusMode;
 
-        bool IPlatformBridge.IsCaptureExposureModeSupported(int focusMode) => SupportedExposureModes.Contains((CaptureExposureMode)focusMode);
+        bool IPlatformBridge.IsCaptureExposureModeSupported(int exposureMode) => SupportedExposureModes.Contains((CaptureExposureMode)exposureMode);
 
         int IPlatformBridge.GetCaptureExposureMode() => (int)ExposureMode;
 
