@@ -459,12 +459,11 @@ namespace Belledex
             {
                 if (!_previousMode.HasValue || LivePreviewMode != _previousMode.Value)
                 {
-                    var previousMode = _previousMode;
                     // The previous camera feed is stopped before a new one opens the device.
                     DestroyLivePreview();
                     // Switching away from the video clip mode tears down the hidden player object;
                     // it stays alive while the mode remains VideoClip.
-                    if (previousMode == LivePreviewMode.VideoClip)
+                    if (_previousMode == LivePreviewMode.VideoClip)
                     {
                         if (_videoPlayer)
                         {
@@ -514,7 +513,7 @@ namespace Belledex
                                     // matches the wanted position.
                                     if (device.name.Contains("Remote") && _remoteCameraPosition == CaptureDevicePosition.Front == device.isFrontFacing)
                                     {
-                                        _feed = new WebCamTexture(device.name, (int) 640, (int) 480);
+                                        _feed = new WebCamTexture(device.name, 640, 480);
                                         _feed.Play();
                                         foundDevice = true;
                                         break;
@@ -887,7 +886,7 @@ namespace Belledex
 
             // Copies width*height*4 bytes from native memory; the source buffer must hold at least
             // that many bytes, e.g. 640x480 needs 1,228,800.
-            System.Runtime.InteropServices.Marshal.Copy(cameraFrame.ColorData[0].Data, _bytes, 0, numberOfPixels * 4);
+            Marshal.Copy(cameraFrame.ColorData[0].Data, _bytes, 0, numberOfPixels * 4);
 
             GCHandle pinnedPixels = default(GCHandle);
             try
@@ -896,7 +895,7 @@ namespace Belledex
                 IntPtr pinnedAddress = pinnedPixels.AddrOfPinnedObject();
                 // Color32 is four bytes laid out R,G,B,A, so raw RGBA bytes map straight onto the
                 // pinned pixel array.
-                System.Runtime.InteropServices.Marshal.Copy(_bytes, 0, pinnedAddress, numberOfPixels * 4);
+                Marshal.Copy(_bytes, 0, pinnedAddress, numberOfPixels * 4);
             }
             finally
             {
