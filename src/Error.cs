@@ -31,17 +31,17 @@ namespace Belledex
         internal Error(int errorCount, IntPtr errorData)
         {
             Error currentError = this;
-            // marshal the underlying errors to BelledexError structs
+            // marshal the underlying errors to BridgeError structs
             for (int i = 0; i < errorCount; i++)
             {
                 // Each element's address is the base plus i times the struct size. With a size of
                 // 24 bytes, element 2 starts 48 bytes in.
-                var errPtr =
+                var bridgeError =
                     (BridgeError) Marshal.PtrToStructure(new IntPtr(errorData.ToInt64() + i * (Marshal.SizeOf(typeof (BridgeError)))), typeof (BridgeError));
 
-                currentError.Code = errPtr.Code;
-                currentError.Domain = errPtr.Domain;
-                currentError.Message = errPtr.Message;
+                currentError.Code = bridgeError.Code;
+                currentError.Domain = bridgeError.Domain;
+                currentError.Message = bridgeError.Message;
                 // add underlying error if there is one, otherwise set underlying error to null
                 if (i != errorCount - 1)
                 {

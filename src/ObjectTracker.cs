@@ -181,17 +181,17 @@ namespace Belledex
         internal void UpdateTargets(MarshalObjectTarget[] targets, float fov)
         {
             _updatedTargets.Clear();
-            foreach (var tempTarget in targets)
+            foreach (var target in targets)
             {
-                if (tempTarget.TrackerId == TrackerId)
+                if (target.TrackerId == TrackerId)
                 {
                     var found = false;
                     foreach (var recognizedTarget in _recognizedTargets)
                     {
                         // A match needs both the same id and the same name.
-                        if (tempTarget.TargetId == recognizedTarget.TargetId && string.Equals(tempTarget.Name, recognizedTarget.Name))
+                        if (target.TargetId == recognizedTarget.TargetId && string.Equals(target.Name, recognizedTarget.Name))
                         {
-                            Matrix.CopyMatrix(tempTarget.ModelViewMatrix, recognizedTarget.ModelViewMatrix);
+                            Matrix.CopyMatrix(target.ModelViewMatrix, recognizedTarget.ModelViewMatrix);
                             _updatedTargets.Add(recognizedTarget);
                             found = true;
                             break;
@@ -202,9 +202,9 @@ namespace Belledex
                         // The native matrix is copied into a fresh 16-element array so the new
                         // target owns its pose.
                         var newObjectPose = new float[16];
-                        Matrix.CopyMatrix(tempTarget.ModelViewMatrix, newObjectPose);
+                        Matrix.CopyMatrix(target.ModelViewMatrix, newObjectPose);
 
-                        var newTarget = new ObjectTarget(tempTarget.Name, tempTarget.TargetId, newObjectPose, tempTarget.TargetScale);
+                        var newTarget = new ObjectTarget(target.Name, target.TargetId, newObjectPose, target.TargetScale);
                         _updatedTargets.Add(newTarget);
                     }
                 }

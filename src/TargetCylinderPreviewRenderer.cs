@@ -112,10 +112,10 @@ namespace Belledex
                     parentScale *= ImageTargetHeight / 1000f; // convert mm to m
                 }
 
-                var transform1 = transform;
-                transform1.position = parentPos;
-                transform1.rotation = parentRot;
-                transform1.localScale = parentScale;
+                var previewTransform = transform;
+                previewTransform.position = parentPos;
+                previewTransform.rotation = parentRot;
+                previewTransform.localScale = parentScale;
             }
             else
             {
@@ -146,8 +146,8 @@ namespace Belledex
             {
                 // for couples
                 var percent = j / 2 / (float)SIDES_NUMBER;
-                var temp = TWO_TIMES_PI / CircumferenceBase; // angle for full circumference
-                var angle = percent * temp; // angle of one current face
+                var fullAngle = TWO_TIMES_PI / CircumferenceBase; // angle for full circumference
+                var angle = percent * fullAngle; // angle of one current face
 
                 vertices[j] = new Vector3(Mathf.Sin(angle + alpha) * radiusTop, CYLINDER_HEIGHT,
                     -Mathf.Cos(angle + alpha) * radiusTop);
@@ -212,8 +212,8 @@ namespace Belledex
             {
                 // for couples
                 var percent = j / 2 / (float)SIDES_NUMBER;
-                var temp = TWO_TIMES_PI / CircumferenceBase;
-                var angle = percent * temp;
+                var fullAngle = TWO_TIMES_PI / CircumferenceBase;
+                var angle = percent * fullAngle;
 
                 vertices[j] = new Vector3(Mathf.Sin(angle + alpha) * radiusTop, CYLINDER_HEIGHT,
                     -Mathf.Cos(angle + alpha) * radiusTop);

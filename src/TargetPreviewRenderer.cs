@@ -137,10 +137,10 @@ namespace Belledex
                     parentScale *= ImageTargetHeight / 1000f; // convert mm to m
                 }
 
-                var transform1 = transform;
-                transform1.position = parentPos;
-                transform1.rotation = parentRot;
-                transform1.localScale = parentScale;
+                var previewTransform = transform;
+                previewTransform.position = parentPos;
+                previewTransform.rotation = parentRot;
+                previewTransform.localScale = parentScale;
 
             }
             else

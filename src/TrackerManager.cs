@@ -313,9 +313,9 @@ namespace Belledex {
                 // receive it. It is unpinned in the finally block, so the address is only
                 // guaranteed valid during the two InitializeCSharpFunctions calls.
                 pinnedCSharpCallbacks = GCHandle.Alloc(unmanagedFunctions, GCHandleType.Pinned);
-                var intPtr = pinnedCSharpCallbacks.AddrOfPinnedObject();
-                BelledexSDK.PlatformBridge.InitializeCSharpFunctions(intPtr);
-                BelledexSDK.BelledexBridge.InitializeCSharpFunctions(intPtr);
+                var pinnedAddress = pinnedCSharpCallbacks.AddrOfPinnedObject();
+                BelledexSDK.PlatformBridge.InitializeCSharpFunctions(pinnedAddress);
+                BelledexSDK.BelledexBridge.InitializeCSharpFunctions(pinnedAddress);
             }
             catch (System.Exception exception)
             {
