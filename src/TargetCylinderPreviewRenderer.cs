@@ -105,7 +105,7 @@ namespace Belledex
                 parentScale.x = m * parentScale.x;
                 parentScale.z = m * parentScale.z;
 
-                //Must only use ImageTargetHeight when the trackable has a FixedSize scaling mode
+                //Must only use ImageTargetHeight when the trackable has a FullScale scaling mode
                 if (_trackable.ScalingMode == ScalingMode.FullScale
                     && !(ImageTargetHeight <= 0))
                 {

@@ -129,7 +129,7 @@ namespace Belledex
                 parentScale = parentScale / 10; // hard coded to be the same size than the AROrigin
                 parentRot *= Quaternion.Euler(0, 180, 0); //to adjust the image to the correct oriantation with the AROrigin
 
-                //Must only use ImageTargetHeight when the trackable has a FixedSize scaling mode
+                //Must only use ImageTargetHeight when the trackable has a FullScale scaling mode
                 if (_trackable.ScalingMode == ScalingMode.FullScale
                     && !(ImageTargetHeight <= 0))
                 {
